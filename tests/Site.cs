@@ -98,7 +98,7 @@ namespace MelraDex.Media.Tests
                     return " " + image.Width + "x" + image.Height;
                 }
             }
-            catch (ArgumentException)
+            catch (Exception)
             {
                 return "";
             }
