@@ -455,7 +455,7 @@ namespace MelraDex.Media.FileSystem
                  FileInfo[] fileInfos = di.GetFiles(searchPattern);
                  mediaPathInfo.TotalCount = fileInfos.Length;
  
-                 var filtered = fileInfos.Skip(pageOffset).OrderBy(f=>f.Name).Take(pageSize).Select(p => p);
+                 var filtered = fileInfos.OrderBy(f=>f.Name).Skip(pageOffset).Take(pageSize).Select(p => p);
  
                  List<MediaPathEntry> result = new List<MediaPathEntry>();
  
@@ -487,15 +487,19 @@ namespace MelraDex.Media.FileSystem
                  {
                      pageOffset = pageSize * (pageIndex - 1);
                  }
+                 if (string.IsNullOrEmpty(path))
+                 {
+                     path = MapPath(_mediaService.GetAppRelativeMediaFolderPath());
+                 }
                  DirectoryInfo di = new DirectoryInfo(path);
  
-                 var filtered =
+                 DirectoryInfo[] directoryInfos =
                      (string.IsNullOrEmpty(searchText))
-                         ? di.GetDirectories().Skip(pageOffset).OrderBy(f=>f.Name).Take(pageSize).Select(p => p)
-                         : di.GetDirectories("*" + searchText + "*", SearchOption.TopDirectoryOnly)
-                             .Skip(pageOffset).OrderBy(f=>f.Name).Take(pageSize).Select(p => p);
+                         ? di.GetDirectories()
+                         : di.GetDirectories("*" + searchText + "*", SearchOption.TopDirectoryOnly);
+                 var filtered = directoryInfos.OrderBy(f=>f.Name).Skip(pageOffset).Take(pageSize).Select(p => p);
  
-                 mediaPathInfo = new MediaPathInfo {TotalCount = filtered.Count()};
+                 mediaPathInfo = new MediaPathInfo {TotalCount = directoryInfos.Length};
                
                  foreach (DirectoryInfo subdi in filtered)
                  {
