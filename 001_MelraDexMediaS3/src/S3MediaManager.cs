@@ -584,15 +584,14 @@ namespace MelraDex.Media.S3
                     {
                         ListObjectsResponse response = client.ListObjects(listRequest);
 
-                        // Keeps only keys ending in "/", other than the prefix itself, so folder
-                        // markers are listed, not plain files.
-                        IList<S3Object> mediaFiles = response.S3Objects.Where(x => (x.Key.EndsWith("/") && (!string.Equals(x.Key, path, StringComparison.Ordinal)))).ToList();
+                        // Excludes folder markers ending in "/" and the prefix itself, so only the
+                        // files directly under the folder are listed.
+                        IList<S3Object> mediaFiles = response.S3Objects.Where(x => (!x.Key.EndsWith("/") && (!string.Equals(x.Key, path, StringComparison.Ordinal)))).ToList();
 
                         foreach (S3Object mediaFile in mediaFiles)
                         {
-                            // Takes the first key segment, so Name is the top-level folder, not
-                            // the leaf.
-                            var file = mediaFile.Key.Split('/')[0];
+                            // The last key segment is the file name.
+                            var file = mediaFile.Key.Split('/').Last();
                             files.Add(new MediaPathEntry()
                             {
                                 Name = file,
@@ -648,8 +647,8 @@ namespace MelraDex.Media.S3
                         MaxKeys = _defaultRequestSize
                     };
 
-                    // Only one request of up to 1000 keys is made; pageSize and pageIndex are not
-                    // used, and TotalCount counts at most this one page.
+                    // Only one request of up to 1000 keys is made, so TotalCount counts at most
+                    // 1000 files.
                     var mediaFileResponse = client.ListObjectsV2(listObjectsRequest);
 
                     // Excludes folder markers and the key equal to the path, leaving only files
@@ -660,8 +659,9 @@ namespace MelraDex.Media.S3
                 var mediaFiles = s3Objects.ToList();
 
                 mediaPathInfo.TotalCount = mediaFiles.Count();
+                var pageOffset = pageIndex > 0 ? pageSize * (pageIndex - 1) : 0;
                 var mediaFileList = new List<MediaPathEntry>();
-                foreach (S3Object mediaFile in mediaFiles)
+                foreach (S3Object mediaFile in mediaFiles.OrderBy(x => x.Key).Skip(pageOffset).Take(pageSize))
                 {
                     var fileName = mediaFile.Key.Split('/');
                     var fileFullName = fileName[fileName.Length - 1];
@@ -719,8 +719,9 @@ namespace MelraDex.Media.S3
                 prefixes = prefixesSet.Keys.ToList();
 
                 mediaPathInfo.TotalCount = prefixes.Count();
+                var pageOffset = pageIndex > 0 ? pageSize * (pageIndex - 1) : 0;
                 var folderList = new List<MediaPathEntry>();
-                foreach (string folder in prefixes)
+                foreach (string folder in prefixes.OrderBy(x => x).Skip(pageOffset).Take(pageSize))
                 {
                     // Prefixes end in "/"; with it removed, Name is the last segment and Path the
                     // full folder key.
