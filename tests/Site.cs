@@ -84,7 +84,7 @@ namespace MelraDex.Media.Tests
             }
         }
 
-        public static AmazonS3Client NewS3Client()
+        private static AmazonS3Client NewS3Client()
         {
             return new AmazonS3Client("test", "test", Amazon.RegionEndpoint.USEast1);
         }

@@ -108,7 +108,7 @@ namespace MelraDex.Core.Services
         {
             string name = Path.GetFileNameWithoutExtension(fileName);
             string suffix = "_" + (int)defaultSize;
-            if (defaultSize == ThumbImagesSize.Original || !name.EndsWith(suffix, StringComparison.Ordinal))
+            if (!name.EndsWith(suffix, StringComparison.Ordinal))
             {
                 return fileName;
             }
