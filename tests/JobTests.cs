@@ -143,6 +143,8 @@ namespace MelraDex.Media.Tests
                 string names = string.Join(",", m.GetFiles(f + "/docs").Select(e => e.Name).OrderBy(n => n));
                 m.RenameFile(f + "/docs/a.txt", f + "/docs/c.txt");
                 m.DeleteFile(f + "/docs/b.txt");
+                // A sibling of the media folder whose name starts with "media" is not media.
+                m.RenameFile(f + "/docs/c.txt", f.Substring(0, f.Length - s.Length - 1) + "-c.txt");
                 return names;
             });
 

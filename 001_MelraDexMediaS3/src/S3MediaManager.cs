@@ -531,14 +531,14 @@ namespace MelraDex.Media.S3
         }
 
         /// <summary>
-        /// A path counts as media when it starts with the media folder (ignoring case) and has no
-        /// ".." segment in either slash style. Null is false.
+        /// A path counts as media when it is the media folder or lies under it (ignoring case) and
+        /// has no ".." segment in either slash style. Null is false.
         /// </summary>
         private bool IsMediaItem(string path)
         {
             var isMediaItem = false;
             var mediaBase = ConvertToS3Path(_mediaService.GetAppRelativeMediaFolderPath());
-            if (path != null && path.ToLowerInvariant().StartsWith(mediaBase.ToLowerInvariant()) && !HasParentSegment(path))
+            if (path != null && (path + "/").ToLowerInvariant().StartsWith(mediaBase.ToLowerInvariant() + "/") && !HasParentSegment(path))
             {
                 isMediaItem = true;
             }

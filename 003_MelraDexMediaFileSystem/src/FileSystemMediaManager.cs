@@ -643,8 +643,10 @@ namespace MelraDex.Media.FileSystem
          private bool IsMediaItem(string path)
          {
              bool result = false;
-             string mediaRootPath = MapPath(_mediaService.GetAppRelativeMediaFolderPath());
- 	        if (path.ToLowerInvariant().StartsWith(mediaRootPath.ToLowerInvariant()))
+             // Both paths are made full and end in a separator, so ".." segments and a sibling
+             // folder whose name starts with the media folder's do not count as media.
+             string mediaRootPath = Path.GetFullPath(MapPath(_mediaService.GetAppRelativeMediaFolderPath())).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+ 	        if (path.Length > 0 && (Path.GetFullPath(path) + Path.DirectorySeparatorChar).ToLowerInvariant().StartsWith(mediaRootPath.ToLowerInvariant()))
              {
                  result = true;
              }
