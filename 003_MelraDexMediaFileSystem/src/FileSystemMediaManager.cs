@@ -584,7 +584,10 @@ namespace MelraDex.Media.FileSystem
  
                      if (createStandardImageSizes)
                      {
-                         var extractedImageFileNames = zipFile.EntryFileNames.Where(MediaHelper.IsValidImageType);
+                         // Only entries whose path stays inside the target folder get sizes.
+                         string targetPath = Path.GetFullPath(physicalPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                         var extractedImageFileNames = zipFile.EntryFileNames.Where(MediaHelper.IsValidImageType)
+                             .Where(name => Path.GetFullPath(Path.Combine(physicalPath, name)).StartsWith(targetPath));
                          foreach (string extractedImageFileName in extractedImageFileNames)
                          {
                              string filePath = Path.Combine(physicalPath, extractedImageFileName);
