@@ -192,12 +192,12 @@ namespace MelraDex.Media.Tests
             var result = (string[])Site.Run(provider, "j12", (m, s, f) =>
             {
                 m.SaveContentImage(s, (int)ContentType.Product, 1, "Front.jpg", Site.Jpeg(40, 20));
-                m.SaveContentImage(s, (int)ContentType.Product, 1, "back.jpg", Site.Jpeg(40, 20));
+                m.SaveContentImage(s, (int)ContentType.Product, 1, "Back.jpg", Site.Jpeg(40, 20));
                 m.SaveContentImage(s, (int)ContentType.Category, 2, "side_300.jpg", Site.Jpeg(40, 20));
                 var list = m.GetContentImageList(s, (int)ContentType.Product, 1, "http://cdn.test/media/")
                     .Concat(m.GetContentImageList(s, (int)ContentType.Category, 2, "http://cdn.test/media"));
-                bool deleted = m.DeleteContentImage(s, (int)ContentType.Product, 1, "back.jpg");
-                bool deletedAgain = m.DeleteContentImage(s, (int)ContentType.Product, 1, "back.jpg");
+                bool deleted = m.DeleteContentImage(s, (int)ContentType.Product, 1, "Back.jpg");
+                bool deletedAgain = m.DeleteContentImage(s, (int)ContentType.Product, 1, "Back.jpg");
                 return list.OrderBy(n => n).Concat(new[] { deleted + "," + deletedAgain }).ToArray();
             });
 

@@ -783,13 +783,13 @@ namespace MelraDex.Media.S3
         public bool DeleteContentImage(string siteCode, int contentTypeId, int contentId, string fileNameWithExtension)
         {
             var isImageDeleted = false;
-            string contentFolderPath = MediaService.GetAppRelativeContentTypeContentMediaPath(siteCode, (ContentType)contentTypeId, contentId);
+            string contentFolderPath = MediaService.GetAppRelativeContentTypeContentMediaPathToLower(siteCode, (ContentType)contentTypeId, contentId);
             // Removes the path's last character, taken to be its trailing separator.
             contentFolderPath = contentFolderPath.Substring(0, contentFolderPath.Length - 1);
             contentFolderPath = ConvertToS3Path(contentFolderPath);
 
             // Joined with a backslash, which S3FileInfo treats as a key separator.
-            var contentFilePath = contentFolderPath + "\\" + fileNameWithExtension;
+            var contentFilePath = contentFolderPath + "\\" + fileNameWithExtension.ToLower();
             // Returns true only when the object existed and a delete was issued.
             if (this.IsMediaItem(contentFilePath))
             {
