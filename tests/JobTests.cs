@@ -122,13 +122,15 @@ namespace MelraDex.Media.Tests
                 m.SaveFile(new byte[] { 1 }, "x.txt", f + "/a");
                 string before = string.Join(",", m.GetDirectories(f).Select(d => d.Name).OrderBy(n => n));
                 string info = m.GetDirectoryInfo(f + "/a");
+                string emptyInfo = m.GetDirectoryInfo(f + "/b");
                 m.DeleteDirectory(f + "/a");
-                return new[] { before, info, string.Join(",", m.GetDirectories(f).Select(d => d.Name)) };
+                return new[] { before, info, string.Join(",", m.GetDirectories(f).Select(d => d.Name)), emptyInfo };
             });
 
             Assert.Equal("a,b", result[0]);
             Assert.Contains("file", result[1]);
             Assert.Equal("b", result[2]);
+            Assert.Equal(provider == "S3" ? "" : "This folder contains 0 folders and 0 files.", result[3]);
             Assert.Empty(Site.Stored(provider, "j9"));
         }
 

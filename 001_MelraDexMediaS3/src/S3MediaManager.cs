@@ -374,7 +374,9 @@ namespace MelraDex.Media.S3
                     var listObjectsRequest = new ListObjectsV2Request
                     {
                         BucketName = _s3Configurations.BucketName,
-                        Prefix = path ?? "",
+                        // Ends in "/", so the folder itself and sibling folders sharing its name
+                        // are not listed as its prefixes.
+                        Prefix = (path ?? "").TrimEnd('/') + "/",
                         Delimiter = "/",
                         MaxKeys = 20
                     };
