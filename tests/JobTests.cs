@@ -214,7 +214,7 @@ namespace MelraDex.Media.Tests
         [Theory, MemberData(nameof(Providers))]
         public void ZipUploadsAreUnpacked(string provider)
         {
-            Site.Run(provider, "j13", (m, s, f) =>
+            var damagedZipFailed = (bool)Site.Run(provider, "j13", (m, s, f) =>
             {
                 using (var zip = new Ionic.Zip.ZipFile())
                 using (var stream = new MemoryStream())
@@ -224,11 +224,19 @@ namespace MelraDex.Media.Tests
                     zip.Save(stream);
                     m.SaveZipFileMedia(f + "/plain", stream.ToArray(), false, ContentType.Product);
                     m.SaveZipFileMedia(f + "/sized", stream.ToArray(), true, ContentType.Product);
+                    try
+                    {
+                        m.SaveZipFileMedia(f + "/damaged", stream.ToArray().Take(100).ToArray(), false, ContentType.Product);
+                        return false;
+                    }
+                    catch (Exception)
+                    {
+                        return true;
+                    }
                 }
-
-                return null;
             });
 
+            Assert.True(damagedZipFailed);
             Assert.Equal(new[]
             {
                 "plain/a.jpg 400x200", "plain/b.jpg 200x400",

@@ -814,7 +814,7 @@ namespace MelraDex.Media.S3
             try
             {
                 // With ZipErrorAction.Throw, a damaged entry raises an exception; the outer catch
-                // logs it and stops, so entries already processed stay saved.
+                // logs and rethrows it, so entries already processed stay saved.
                 using (ZipFile zip = ZipFile.Read(new MemoryStream(fileContent)))
                 {
                     zip.ZipErrorAction = ZipErrorAction.Throw;
@@ -844,6 +844,7 @@ namespace MelraDex.Media.S3
             catch (Exception exception)
             {
                 Log.Error(exception, "Error saving zip file");
+                throw;
             }
         }
 

@@ -608,6 +608,7 @@ namespace MelraDex.Media.FileSystem
              catch (Exception exp)
              {
                  Log.Error(exp, "Error saving zip file");
+                 throw;
              }
          }
  
