@@ -886,7 +886,10 @@ namespace MelraDex.Media.S3
                 if (file.Exists)
                 {
                     // The whole object is buffered in memory before resizing.
-                    file.OpenRead().CopyTo(fileStream);
+                    using (var s3Stream = file.OpenRead())
+                    {
+                        s3Stream.CopyTo(fileStream);
+                    }
                     var fileContents = fileStream.ToArray();
                     foreach (ThumbImagesSize thumbSize in _mediaService.GetImageSizesForContentType(contentType))
                     {
