@@ -46,14 +46,14 @@ namespace MelraDex.Media
 
         public static MediaProvider GetMediaProvider()
         {
-            string str = ConfigurationManager.AppSettings["MediaProvider"];
+            string providerName = ConfigurationManager.AppSettings["MediaProvider"];
             MediaProvider result;
 
             // Missing key or unknown name throws. Numeric strings also parse, even ones matching
             // no member.
-            if (!Enum.TryParse<MediaProvider>(str, out result))
+            if (!Enum.TryParse<MediaProvider>(providerName, out result))
             {
-                throw new Exception("Invalid MediaProvider '" + str + "' defined in configurations.");
+                throw new Exception("Invalid MediaProvider '" + providerName + "' defined in configurations.");
             }
 
             return result;
