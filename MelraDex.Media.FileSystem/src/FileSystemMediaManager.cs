@@ -258,7 +258,7 @@ namespace MelraDex.Media.FileSystem
                  _mediaService.GetImageFormatFromExtension(fileExtension);
  
              string standardImageFileName = _mediaService.GetContentImageFileName(contentId.ToString(CultureInfo.InvariantCulture), thumbnailImageSize, fileExtension);
-             string filePath = Path.Combine(physicalPath, (standardImageFileName)).ToLower();
+             string filePath = Path.Combine(physicalPath, standardImageFileName).ToLower();
  
              byte[] imageData = _mediaService.ResizeImage(fileContents, thumbnailImageSize, imageFormat, resolution,
                  quality, true);
@@ -455,7 +455,7 @@ namespace MelraDex.Media.FileSystem
                  FileInfo[] fileInfos = di.GetFiles(searchPattern);
                  mediaPathInfo.TotalCount = fileInfos.Length;
  
-                 var filtered = fileInfos.OrderBy(f=>f.Name).Skip(pageOffset).Take(pageSize).Select(p => p);
+                 var filtered = fileInfos.OrderBy(f=>f.Name).Skip(pageOffset).Take(pageSize);
  
                  List<MediaPathEntry> result = new List<MediaPathEntry>();
  
@@ -497,7 +497,7 @@ namespace MelraDex.Media.FileSystem
                      (string.IsNullOrEmpty(searchText))
                          ? di.GetDirectories()
                          : di.GetDirectories("*" + searchText + "*", SearchOption.TopDirectoryOnly);
-                 var filtered = directoryInfos.OrderBy(f=>f.Name).Skip(pageOffset).Take(pageSize).Select(p => p);
+                 var filtered = directoryInfos.OrderBy(f=>f.Name).Skip(pageOffset).Take(pageSize);
  
                  mediaPathInfo = new MediaPathInfo {TotalCount = directoryInfos.Length};
                

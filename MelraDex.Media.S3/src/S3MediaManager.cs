@@ -165,9 +165,9 @@ namespace MelraDex.Media.S3
         {
             ThumbImagesSize[] thumbSizes = createStandardSizes ? _mediaService.GetImageSizesForContentType(contentType) : new[] { _mediaService.GetDefaultImagesSizeForContentType(contentType) };
 
-            // A content type whose sizes are all 0 is saved as a single untouched original rather
+            // A content type whose sizes are all Original is saved as a single untouched original rather
             // than resized.
-            if (thumbSizes.All(imageSize => imageSize == 0))
+            if (thumbSizes.All(imageSize => imageSize == ThumbImagesSize.Original))
             {
                 var fileName = _mediaService.GetContentImageFileName(fileNameWithoutExtension, ThumbImagesSize.Original, fileExtension);
                 var filePath = Path.Combine(contentFolderPath, fileName);
@@ -442,10 +442,10 @@ namespace MelraDex.Media.S3
         /// Renames the file.
         /// </summary>
         /// <param name="sourcePath">
-        /// The SourcePathValue.
+        /// The source path.
         /// </param>
         /// <param name="destinationPath">
-        /// The DestinationPathValue.
+        /// The destination path.
         /// </param>
         public void RenameFile(string sourcePath, string destinationPath)
         {
@@ -765,7 +765,7 @@ namespace MelraDex.Media.S3
                 var directory = new S3DirectoryInfo(client, _s3Configurations.BucketName, appContentMediaPath);
                 if (directory.Exists)
                 {
-                    fileNames = directory.GetFileSystemInfos().Select(x => x.Name.ToString()).ToArray();
+                    fileNames = directory.GetFileSystemInfos().Select(x => x.Name).ToArray();
 
                     // The default size is looked up again on each pass, though it does not change
                     // within the loop.

@@ -40,7 +40,7 @@ namespace MelraDex.Media
             }
 
             // 'as' returns null if the loaded type does not implement IMediaManager.
-            return mediaManagerConstructor.Invoke(new object[] { }) as IMediaManager; ;
+            return mediaManagerConstructor.Invoke(new object[] { }) as IMediaManager;
         }
     }
 }
